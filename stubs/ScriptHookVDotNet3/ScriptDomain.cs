@@ -118,6 +118,7 @@ namespace SHVDN
         {
             string[] w = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0) return "";
+            if (w[0].StartsWith("#")) return "";
             string rest = line.Trim().Substring(w[0].Length).Trim();
             var output = new System.Text.StringBuilder();
             switch (w[0])
@@ -140,7 +141,10 @@ namespace SHVDN
                     break;
                 case "global":
                     var global = GlobalVariable.Get(int.Parse(w[1], CultureInfo.InvariantCulture));
-                    if (w.Length > 2) global.Write(int.Parse(w[2], CultureInfo.InvariantCulture));
+                    string text = rest.Substring(w[1].Length).Trim();
+                    // A number is written as one int; "text" in quotes as text with its terminator.
+                    if (text.StartsWith("\"")) global.WriteString(text.Trim('"'), text.Length);
+                    else if (text.Length > 0) global.Write(int.Parse(text, CultureInfo.InvariantCulture));
                     else output.Append("global ").Append(w[1]).Append(" = ").Append(global.Read<int>()).Append('\n');
                     break;
                 case "type":
@@ -173,6 +177,7 @@ namespace SHVDN
                     output.Append("unknown command: ").Append(w[0]).Append('\n');
                     break;
             }
+            output.Append("-- frame ").Append(GameState.FrameCount).Append(", ").Append(GameState.GameTime).Append(" ms\n");
             return output.ToString();
         }
 
