@@ -33,6 +33,8 @@ namespace Tests
                 StandardOutputEncoding = Encoding.UTF8,
             };
             info.EnvironmentVariables["IFRUIT_GLOBALS_BASE"] = globals ?? Globals;
+            // The user32 stand-in, for scripts that import it.
+            info.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Repo.Root, "stubs", "GameHost", "bin", "Debug");
             setup?.Invoke(info);
             _process = Process.Start(info);
             _process.OutputDataReceived += (sender, e) => { if (e.Data != null) _lines.Add(e.Data); else _lines.CompleteAdding(); };
@@ -44,6 +46,8 @@ namespace Tests
         public string Output { get; private set; }
 
         /// <summary>Sends the commands and returns what they printed.</summary>
+        public int Id { get { return _process.Id; } }
+
         public string Do(params string[] commands)
         {
             var sb = new StringBuilder();

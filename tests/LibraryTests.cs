@@ -181,9 +181,9 @@ namespace Tests
             }
         }
 
-        static void Compile(string output, string source)
+        internal static void Compile(string output, string source)
         {
-            var options = new CompilerParameters { OutputAssembly = output };
+            var options = new CompilerParameters { OutputAssembly = output, GenerateExecutable = output.EndsWith(".exe") };
             CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(options, source);
             Assert.False(results.Errors.HasErrors);
         }
