@@ -187,7 +187,7 @@ namespace Tests
         [Fact]
         public void PanelIsDrawnInTheGameWithoutAWindow()
         {
-            using (var rugr = new RugrSession(game => { if (Directory.Exists(Path.Combine(game, "PumpPhone"))) Directory.Delete(Path.Combine(game, "PumpPhone"), true); }))
+            using (var rugr = new RugrSession())
             {
                 string opened = rugr.Open();
                 Assert.Contains("text 0.824,0.171: RUGR", opened);
@@ -203,8 +203,7 @@ namespace Tests
             {
                 rugr.Open();
                 // The companion is held while the tab loads; Back abandons the load.
-                int companion = Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(d => d.All(char.IsDigit)).Select(int.Parse)
-                    .First(pid => CommandLine(pid).Contains(Path.Combine(rugr.Game, "scripts", "PumpV", "pumpv-companion.exe")));
+                int companion = rugr.ProcessOf("pumpv-companion.exe");
                 Signal("STOP", companion);
                 Assert.Contains("\"Loading...\"", rugr.Host.Do("key E", "frames 2"));
                 rugr.Press("PhoneCancel");
@@ -213,12 +212,7 @@ namespace Tests
             }
         }
 
-        static string CommandLine(int pid)
-        {
-            try { return File.ReadAllText("/proc/" + pid + "/cmdline").Replace('\0', ' '); } catch (IOException) { return ""; }
-        }
-
-        static void Signal(string signal, int pid)
+        internal static void Signal(string signal, int pid)
         {
             Process.Start("kill", "-" + signal + " " + pid).WaitForExit();
         }
