@@ -86,7 +86,7 @@ namespace RugrSetup
             return 0;
         }
 
-        private static List<Part> Plan(string ifruit, string version)
+        internal static List<Part> Plan(string ifruit, string version)
         {
             return new List<Part>
             {
