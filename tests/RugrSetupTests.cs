@@ -163,6 +163,138 @@ namespace Tests
             Assert.Equal(PartState.Failed, model.Parts.Single(p => p.Key == "hook").State);
         }
 
+        [Fact]
+        public void InstallPutsEveryPartInPlaceAndRemoveTakesRugrOut()
+        {
+            Environment.SetEnvironmentVariable("RUGR_DOWNLOADS", Downloads.Value);
+            // Microsoft's runtimes are not there yet: their stand-in installers run.
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x64", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}", false);
+            var model = new Model();
+            model.Games.Add(Game(Temp("game")));
+            GameCopy game = model.Game;
+            string settings = Deps.SettingsFile(game);
+            Directory.CreateDirectory(Path.GetDirectoryName(settings));
+            File.WriteAllText(settings, "<Settings><graphics><Windowed value=\"0\" /></graphics></Settings>");
+            try
+            {
+                var controller = new Controller(model, Payload.Load());
+                controller.Use();
+                controller.Install();
+                Finish(controller, model);
+                Assert.True(Page.Done == model.Page, model.Error);
+                Assert.All(model.Parts, p => Assert.Equal(PartState.Done, p.State));
+                Assert.Equal("Installed 3889.0", model.Parts.Single(p => p.Key == "hook").Detail);
+                Assert.Equal("Turned on", model.Parts.Single(p => p.Key == "display").Detail);
+                Assert.Equal(1f, model.Progress);
+                foreach (string file in new[] { @"scripts\PumpV.dll", @"scripts\PumpV\pumpv-companion.exe", @"PumpPhone\phone.html", @"scripts\iFruitJailbreak.dll", "ScriptHookV.dll", "dinput8.dll", "ScriptHookVDotNet3.dll" })
+                    Assert.True(File.Exists(Path.Combine(game.Folder, file)), file);
+                Assert.Equal("0.1.0", Install.InstalledVersion(game.Folder));
+                Assert.Equal("0.1.0", game.RugrVersion);
+                Assert.All(Controller.Plan(game, Payload.Load()), p => Assert.False(p.Needed, p.Key));
+
+                controller.AskRemove();
+                Assert.Equal(Page.ConfirmRemove, model.Page);
+                controller.AskRemove();
+                Finish(controller, model);
+                Assert.Equal(Page.Done, model.Page);
+                Assert.Null(game.RugrVersion);
+                Assert.False(File.Exists(Path.Combine(game.Folder, @"scripts\PumpV.dll")));
+                Assert.False(File.Exists(Path.Combine(game.Folder, Install.Manifest)));
+                Assert.True(File.Exists(game.Exe));
+                Assert.True(File.Exists(Path.Combine(game.Folder, "ScriptHookV.dll")));
+            }
+            finally
+            {
+                File.Delete(settings);
+            }
+        }
+
+        [Fact]
+        public void ReleaseCopyKeepsKeptFilesDropsOldOnesAndRefusesDamage()
+        {
+            GameCopy game = Game(Temp("game"));
+            File.WriteAllText(Path.Combine(game.Folder, @"scripts\PumpV.ini"), "mine");
+            File.WriteAllText(Path.Combine(game.Folder, @"scripts\old.dll"), "old");
+            Directory.CreateDirectory(Path.Combine(game.Folder, @"scripts\PumpV"));
+            File.WriteAllText(Path.Combine(game.Folder, Install.Manifest), "{\"version\":\"0.0.9\",\"files\":[\"scripts\\\\old.dll\"]}");
+            var rugr = new List<Part> { new Part { Key = "rugr", Needed = true } };
+
+            Install.Run(game, Payload.Load(), rugr, new Reports());
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(game.Folder, @"scripts\PumpV.ini")));
+            Assert.False(File.Exists(Path.Combine(game.Folder, @"scripts\old.dll")));
+
+            Payload damaged = Payload.Load();
+            damaged.Files.Single(f => f.Path == "scripts/PumpV.dll").Sha256 = new string('0', 64);
+            File.WriteAllText(Path.Combine(game.Folder, @"scripts\PumpV.dll"), "working");
+            Assert.Throws<InvalidDataException>(() => Install.Run(game, damaged, rugr, new Reports()));
+            Assert.Equal("working", File.ReadAllText(Path.Combine(game.Folder, @"scripts\PumpV.dll")));
+        }
+
+        [Fact]
+        public void RunningGameStopsTheInstallOnItsPage()
+        {
+            var model = new Model();
+            model.Games.Add(Game(Temp("game")));
+            model.Parts = new List<Part> { new Part { Key = "rugr", Needed = true } };
+            string game = Path.Combine(Temp("running"), "GTA5");
+            File.Copy("/bin/sleep", game);
+            using (var running = System.Diagnostics.Process.Start(game, "30"))
+            {
+                var controller = new Controller(model, Payload.Load());
+                controller.Install();
+                Finish(controller, model);
+                running.Kill();
+            }
+            Assert.Equal(Page.Error, model.Page);
+            Assert.Equal("GTA V is still running. Close it, then press Try again.", model.Error);
+        }
+
+        [Fact]
+        public void HookBehindTheGameIsAWarningWithAdvice()
+        {
+            Environment.SetEnvironmentVariable("RUGR_DOWNLOADS", Downloads.Value);
+            string folder = Temp("game");
+            LibraryTests.Compile(Path.Combine(folder, "GTA5.exe"), "[assembly: System.Reflection.AssemblyFileVersion(\"1.0.4000.0\")] class Game { static void Main() { } }");
+            var reports = new Reports();
+            List<string> advice = Install.Run(Games.Inspect(folder, "Steam"), Payload.Load(), new List<Part> { new Part { Key = "hook", Needed = true } }, reports);
+            Assert.Equal("Installed 3889.0, a step behind the game", reports.Details["hook"]);
+            Assert.Contains(advice, a => a.StartsWith("Script Hook V doesn't support GTA V 1.0.4000.0 yet"));
+        }
+
+        static void Finish(Controller controller, Model model)
+        {
+            controller.Running.Wait(60000);
+            for (int i = 0; i < 100 && model.Page == Page.Working; i++) Thread.Sleep(50);
+        }
+
+        /// <summary>The stand-in download sources (stubs/downloads/make.sh), served on 127.0.0.1 for this run.</summary>
+        static readonly Lazy<string> Downloads = new Lazy<string>(() =>
+        {
+            string dir = Temp("downloads");
+            System.Diagnostics.Process.Start("bash", "\"" + Path.Combine(Repo.Root, "stubs", "downloads", "make.sh") + "\" \"" + dir + "\"").WaitForExit();
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 -d \"" + dir + "\"")
+                { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch (Exception) { } };
+            for (int i = 0; i < 50; i++)
+            {
+                try { using (var web = new System.Net.WebClient()) web.DownloadString("http://127.0.0.1:" + port + "/www.dev-c.com/gtav/scripthookv/"); break; }
+                catch (System.Net.WebException) { Thread.Sleep(100); }
+            }
+            return "http://127.0.0.1:" + port;
+        });
+
+        sealed class Reports : IReport
+        {
+            public readonly Dictionary<string, string> Details = new Dictionary<string, string>();
+            public void Progress(float fraction, string text) { }
+            public void Part(Part part, PartState state, string detail) { Details[part.Key] = detail; }
+        }
+
         /// <summary>A stand-in game folder: GTA5.exe carrying the file version 1.0.3889.0.</summary>
         internal static GameCopy Game(string folder)
         {
