@@ -15,8 +15,7 @@ namespace Tests
         /// <summary>A fresh scripts folder holding a copy of the dlls in <paramref name="from"/>.</summary>
         public static string Folder(string from)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "scripts-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(folder);
+            string folder = Repo.Temp("scripts");
             foreach (string file in Directory.GetFiles(from, "*.dll")) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             return folder;
         }

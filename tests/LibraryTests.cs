@@ -154,8 +154,7 @@ namespace Tests
             }
 
             // A database without a section for this version.
-            string other = Path.Combine(Path.GetTempPath(), "globals-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(other);
+            string other = Repo.Temp("globals");
             File.WriteAllText(Path.Combine(other, "ifruit_globals.ini"), File.ReadAllText(Path.Combine(Repo.Root, "stubs", "globals", "ifruit_globals.ini")).Replace("[1.70]", "[1.69]"));
             using (var game = new GameSession(GameSession.Folder(Example), new Uri(other).AbsoluteUri))
             {

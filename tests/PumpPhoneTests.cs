@@ -20,9 +20,9 @@ namespace Tests
         [Fact]
         public void WindowPassesWhatItIsSentToThePageInOrderAndEndsWithItsInput()
         {
-            string local = RugrSetupTests.Temp("local");
+            string local = Repo.Temp("local");
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo.Root, "build", "game", "PumpPhone", "PumpPhone.exe") + "\" --game-pid "
-                + Process.GetCurrentProcess().Id + " --images \"" + RugrSetupTests.Temp("images") + "\"")
+                + Process.GetCurrentProcess().Id + " --images \"" + Repo.Temp("images") + "\"")
             { UseShellExecute = false, RedirectStandardInput = true };
             info.EnvironmentVariables["XDG_DATA_HOME"] = local;
             string posted = Path.Combine(local, "PumpV", "phone-webview", "posted-messages.jsonl");
@@ -47,10 +47,10 @@ namespace Tests
             string page = File.ReadAllText(Path.Combine(Repo.Root, "002_PumpPhone", "phone.html"))
                 .Replace("<head>", "<head><script>window.chrome={webview:{l:[],addEventListener:function(t,f){this.l.push(f);}}};</script>")
                 .Replace("</body>", "<script>window.chrome.webview.l.forEach(function(f){f({data:" + View + "});});</script></body>");
-            string file = Path.Combine(RugrSetupTests.Temp("page"), "phone.html");
+            string file = Path.Combine(Repo.Temp("page"), "phone.html");
             File.WriteAllText(file, page);
             var info = new ProcessStartInfo("chromium", "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking "
-                + "--disable-component-update --disable-sync --user-data-dir=\"" + RugrSetupTests.Temp("chromium") + "\" --dump-dom \"" + new Uri(file).AbsoluteUri + "\"")
+                + "--disable-component-update --disable-sync --user-data-dir=\"" + Repo.Temp("chromium") + "\" --dump-dom \"" + new Uri(file).AbsoluteUri + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             string dom;
             using (Process chromium = Process.Start(info))

@@ -89,8 +89,7 @@ namespace Tests
         [Fact]
         public void RefusedTokenIsRetriedWithTheRewrittenConnectionFile()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "pumpv-" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = Repo.Temp("pumpv");
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;

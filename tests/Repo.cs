@@ -7,6 +7,14 @@ namespace Tests
         /// <summary>The checkout's root: the first folder above the tests' output that holds Program.sln.</summary>
         public static readonly string Root = Find();
 
+        /// <summary>A new empty folder under the system's temporary folder.</summary>
+        public static string Temp(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), name + "-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
         static string Find()
         {
             string dir = Path.GetDirectoryName(typeof(Repo).Assembly.Location);

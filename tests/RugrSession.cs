@@ -13,7 +13,7 @@ namespace Tests
         /// <summary>Without phoneWindow, PumpPhone is taken out of the copy, so the app is drawn in the game.</summary>
         public RugrSession(Action<string> prepare = null, bool phoneWindow = false)
         {
-            Game = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Game = Repo.Temp("game");
             Copy(Path.Combine(Repo.Root, "build", "game"), Game);
             Data = Path.Combine(Game, "data");
             string ini = Path.Combine(Game, "scripts", "PumpV.ini");

@@ -16,14 +16,14 @@ namespace Tests
         static RugrSetupTests()
         {
             // The registry and the remembered folder of this process stay in its own temporary folders.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Temp("registry"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp("local"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Repo.Temp("registry"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Repo.Temp("local"));
         }
 
         [Fact]
         public void CaptureDrawsEveryScreenScaledWithSeeThroughCorners()
         {
-            string dir = Temp("capture");
+            string dir = Repo.Temp("capture");
             Assert.Equal(0, RugrSetup.Capture.Run(dir, 1.5f));
             Assert.Equal(new[] { "1-welcome.png", "2-installing.png", "3-ready.png", "4-change.png" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
             foreach (string file in Directory.GetFiles(dir))
@@ -39,7 +39,7 @@ namespace Tests
         public void PlanFollowsWhatTheFolderHolds()
         {
             var payload = new Payload { Version = "1.2.0", IFruitVersion = "6.0.0.0" };
-            GameCopy game = Game(Temp("game"));
+            GameCopy game = Game(Repo.Temp("game"));
             Assert.Equal(new Version(1, 0, 3889, 0), game.Version);
             List<Part> plan = Controller.Plan(game, payload);
             Assert.Equal(new[] { "vc", "webview", "hook", "dotnet", "ifruit", "rugr", "display" }, plan.Select(p => p.Key));
@@ -116,8 +116,8 @@ namespace Tests
         [Fact]
         public void FolderPageTakesAnotherGameOrSaysThereIsNone()
         {
-            GameCopy first = Game(Temp("first")), second = Game(Temp("second"));
-            string empty = Temp("empty");
+            GameCopy first = Game(Repo.Temp("first")), second = Game(Repo.Temp("second"));
+            string empty = Repo.Temp("empty");
             var model = new Model();
             model.Games.Add(first);
             var controller = new Controller(model, new Payload());
@@ -149,7 +149,7 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("RUGR_DOWNLOADS", "http://127.0.0.1:9");
             var model = new Model();
-            model.Games.Add(Game(Temp("game")));
+            model.Games.Add(Game(Repo.Temp("game")));
             var controller = new Controller(model, new Payload());
             model.Parts = Controller.Plan(model.Game, new Payload());
             foreach (Part part in model.Parts) part.Needed = part.Key == "hook";
@@ -171,7 +171,7 @@ namespace Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x64", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\WOW6432Node\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}", false);
             var model = new Model();
-            model.Games.Add(Game(Temp("game")));
+            model.Games.Add(Game(Repo.Temp("game")));
             GameCopy game = model.Game;
             string settings = Deps.SettingsFile(game);
             Directory.CreateDirectory(Path.GetDirectoryName(settings));
@@ -213,7 +213,7 @@ namespace Tests
         [Fact]
         public void ReleaseCopyKeepsKeptFilesDropsOldOnesAndRefusesDamage()
         {
-            GameCopy game = Game(Temp("game"));
+            GameCopy game = Game(Repo.Temp("game"));
             File.WriteAllText(Path.Combine(game.Folder, @"scripts\PumpV.ini"), "mine");
             File.WriteAllText(Path.Combine(game.Folder, @"scripts\old.dll"), "old");
             Directory.CreateDirectory(Path.Combine(game.Folder, @"scripts\PumpV"));
@@ -235,9 +235,9 @@ namespace Tests
         public void RunningGameStopsTheInstallOnItsPage()
         {
             var model = new Model();
-            model.Games.Add(Game(Temp("game")));
+            model.Games.Add(Game(Repo.Temp("game")));
             model.Parts = new List<Part> { new Part { Key = "rugr", Needed = true } };
-            string game = Path.Combine(Temp("running"), "GTA5");
+            string game = Path.Combine(Repo.Temp("running"), "GTA5");
             File.Copy("/bin/sleep", game);
             using (var running = System.Diagnostics.Process.Start(game, "30"))
             {
@@ -254,7 +254,7 @@ namespace Tests
         public void HookBehindTheGameIsAWarningWithAdvice()
         {
             Environment.SetEnvironmentVariable("RUGR_DOWNLOADS", Downloads.Value);
-            string folder = Temp("game");
+            string folder = Repo.Temp("game");
             LibraryTests.Compile(Path.Combine(folder, "GTA5.exe"), "[assembly: System.Reflection.AssemblyFileVersion(\"1.0.4000.0\")] class Game { static void Main() { } }");
             var reports = new Reports();
             List<string> advice = Install.Run(Games.Inspect(folder, "Steam"), Payload.Load(), new List<Part> { new Part { Key = "hook", Needed = true } }, reports);
@@ -271,7 +271,7 @@ namespace Tests
         /// <summary>The stand-in download sources (stubs/downloads/make.sh), served on 127.0.0.1 for this run.</summary>
         static readonly Lazy<string> Downloads = new Lazy<string>(() =>
         {
-            string dir = Temp("downloads");
+            string dir = Repo.Temp("downloads");
             System.Diagnostics.Process.Start("bash", "\"" + Path.Combine(Repo.Root, "stubs", "downloads", "make.sh") + "\" \"" + dir + "\"").WaitForExit();
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -300,13 +300,6 @@ namespace Tests
         {
             LibraryTests.Compile(Path.Combine(folder, "GTA5.exe"), "[assembly: System.Reflection.AssemblyFileVersion(\"1.0.3889.0\")] class Game { static void Main() { } }");
             return Games.Inspect(folder, "Steam");
-        }
-
-        internal static string Temp(string name)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(dir);
-            return dir;
         }
 
         sealed class Recorder : IActions

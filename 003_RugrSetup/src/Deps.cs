@@ -184,17 +184,29 @@ namespace RugrSetup
         /// </summary>
         public static int SetBorderless(GameCopy game)
         {
+            int mode = ScreenType(game);
+            if (mode == 1 || mode == 2) return mode;
             string file = SettingsFile(game);
             try
             {
                 XDocument doc = XDocument.Load(file);
                 XElement windowed = doc.Descendants("Windowed").FirstOrDefault();
                 if (windowed == null) return 0;
-                string value = (string)windowed.Attribute("value");
-                if (value == "1" || value == "2") return int.Parse(value);
                 windowed.SetAttributeValue("value", "2");
                 doc.Save(file);
                 return 2;
+            }
+            catch (Exception) { return 0; }
+        }
+
+        /// <summary>The screen type the game's settings hold: 0 full screen or unknown, 1 windowed, 2 borderless.</summary>
+        public static int ScreenType(GameCopy game)
+        {
+            try
+            {
+                XElement windowed = XDocument.Load(SettingsFile(game)).Descendants("Windowed").FirstOrDefault();
+                int mode;
+                return windowed != null && int.TryParse((string)windowed.Attribute("value"), out mode) ? mode : 0;
             }
             catch (Exception) { return 0; }
         }
