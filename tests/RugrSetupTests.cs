@@ -120,7 +120,7 @@ namespace Tests
             string empty = Repo.Temp("empty");
             var model = new Model();
             model.Games.Add(first);
-            var controller = new Controller(model, new Payload());
+            var controller = Start(model, new Payload());
             string picked = empty;
             controller.PickFolder = () => picked;
 
@@ -150,7 +150,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("RUGR_DOWNLOADS", "http://127.0.0.1:9");
             var model = new Model();
             model.Games.Add(Game(Repo.Temp("game")));
-            var controller = new Controller(model, new Payload());
+            var controller = Start(model, new Payload());
             model.Parts = Controller.Plan(model.Game, new Payload());
             foreach (Part part in model.Parts) part.Needed = part.Key == "hook";
             controller.Install();
@@ -178,7 +178,7 @@ namespace Tests
             File.WriteAllText(settings, "<Settings><graphics><Windowed value=\"0\" /></graphics></Settings>");
             try
             {
-                var controller = new Controller(model, Payload.Load());
+                var controller = Start(model, Payload.Load());
                 controller.Use();
                 controller.Install();
                 Finish(controller, model);
@@ -241,7 +241,7 @@ namespace Tests
             File.Copy("/bin/sleep", game);
             using (var running = System.Diagnostics.Process.Start(game, "30"))
             {
-                var controller = new Controller(model, Payload.Load());
+                var controller = Start(model, Payload.Load());
                 controller.Install();
                 Finish(controller, model);
                 running.Kill();
@@ -260,6 +260,14 @@ namespace Tests
             List<string> advice = Install.Run(Games.Inspect(folder, "Steam"), Payload.Load(), new List<Part> { new Part { Key = "hook", Needed = true } }, reports);
             Assert.Equal("Installed 3889.0, a step behind the game", reports.Details["hook"]);
             Assert.Contains(advice, a => a.StartsWith("Script Hook V doesn't support GTA V 1.0.4000.0 yet"));
+        }
+
+        /// <summary>The controller on a thread without the test runner's synchronization context, whose
+        /// posts may run out of order; a window's context runs them in order, as reports then do here.</summary>
+        static Controller Start(Model model, Payload payload)
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            return new Controller(model, payload);
         }
 
         static void Finish(Controller controller, Model model)
