@@ -192,6 +192,8 @@ namespace Tests
                 Assert.Equal("0.1.0", Install.InstalledVersion(game.Folder));
                 Assert.Equal("0.1.0", game.RugrVersion);
                 Assert.All(Controller.Plan(game, Payload.Load()), p => Assert.False(p.Needed, p.Key));
+                // Installing again runs only the display part; the record of RUGR's files stays.
+                Install.Run(game, Payload.Load(), Controller.Plan(game, Payload.Load()), new Reports());
 
                 controller.AskRemove();
                 Assert.Equal(Page.ConfirmRemove, model.Page);
@@ -200,6 +202,7 @@ namespace Tests
                 Assert.Equal(Page.Done, model.Page);
                 Assert.Null(game.RugrVersion);
                 Assert.False(File.Exists(Path.Combine(game.Folder, @"scripts\PumpV.dll")));
+                Assert.False(File.Exists(Path.Combine(game.Folder, @"PumpPhone\phone.html")));
                 Assert.False(File.Exists(Path.Combine(game.Folder, Install.Manifest)));
                 Assert.True(File.Exists(game.Exe));
                 Assert.True(File.Exists(Path.Combine(game.Folder, "ScriptHookV.dll")));

@@ -172,9 +172,9 @@ namespace RugrSetup
             }
 
             report.Progress(0.99f, "Checking every file");
-            // The manifest is written only after every part succeeds; written stays empty when the
-            // rugr part didn't run.
-            WriteManifest(game.Folder, payload.Version, written ?? new List<string>(), mods);
+            // The manifest is written only after every part succeeds; when the rugr part didn't
+            // run, the files the last install recorded stay recorded.
+            WriteManifest(game.Folder, payload.Version, written ?? ManifestFiles(game.Folder), mods);
             // The online warning is added only when there is little other advice.
             if (advice.Count < 2)
                 advice.Add("Mods are for story mode only. With Script Hook V in, GTA Online won't start; to play online, take its files and args.txt out of your game folder.");
