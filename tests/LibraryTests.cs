@@ -28,9 +28,10 @@ namespace Tests
                 Assert.Contains("phone SET_DATA_SLOT 1 0 42 0 \"Maps\" 255", grid);
                 Assert.Contains("phone SET_DATA_SLOT 1 1 43 0 \"Notes\" 255", grid);
 
-                // The player picks Maps: its menu opens, and each row changes the app.
-                string menu = game.Do("global 106 19", "global 100 7", "frames 2");
-                Assert.Contains("Maps opened", menu);
+                // The player picks Maps: its menu opens, is drawn once the phone movie is there, and
+                // each row changes the app.
+                Assert.Contains("Maps opened", game.Do("global 104 0", "global 106 19", "global 100 7", "frames 2"));
+                string menu = game.Do("global 104 1", "frames 1");
                 Assert.Contains("phone SET_DATA_SLOT 13 1 0 \"Move to cell 8\"", menu);
                 Assert.Contains("phone SET_HEADER \"Maps\"", menu);
                 Assert.Contains("did Rename to Atlas", game.Do("control PhoneSelect", "frames 2"));

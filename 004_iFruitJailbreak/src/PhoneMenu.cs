@@ -187,7 +187,8 @@ namespace iFruitJailbreak
             if (_needsRedraw)
             {
                 Draw();
-                _needsRedraw = false;
+                // Without a scaleform handle nothing was drawn, so the next tick tries again.
+                _needsRedraw = GlobalVariable.Get(GtaMemory.PhoneScaleformHandleGlobal).Read<int>() == 0;
             }
         }
 
@@ -245,7 +246,7 @@ namespace iFruitJailbreak
         void Draw()
         {
             int scaleform = GlobalVariable.Get(GtaMemory.PhoneScaleformHandleGlobal).Read<int>();
-            // There is no scaleform handle yet, so nothing is drawn this time.
+            // There is no scaleform handle yet, so nothing is drawn this time; Tick keeps the redraw.
             if (scaleform == 0) return;
 
             // Clearing the view first keeps rows from an earlier, longer list from staying on

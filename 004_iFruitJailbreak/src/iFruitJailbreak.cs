@@ -538,6 +538,9 @@ namespace iFruitJailbreak
             // An open app is closed back to the home screen before its row is cleared, so the
             // player is not left on a page that no longer exists.
             if (ReferenceEquals(_openApp, app)) { CloseCurrent(true); }
+            // As in Shutdown, the drawn cell is released before the row is cleared.
+            int scaleform = GTA.Native.GlobalVariable.Get(GtaMemory.PhoneScaleformHandleGlobal).Read<int>();
+            if (scaleform != 0) { ReleaseCell(scaleform, app); RedrawGrid(scaleform); }
             app.ClearRow();
             GxtInject.Restore(app.NameLabel);
             _apps.Remove(app.Slot);
