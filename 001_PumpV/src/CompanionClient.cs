@@ -65,13 +65,14 @@ namespace PumpV
             return Path.Combine(local, "PumpV");
         }
 
-        private HttpClient Connect(bool forceReload)
+        private HttpClient Connect(HttpClient failed)
         {
             lock (_lock)
             {
-                // A cached client is reused until a retry asks for connection.json to be read
-                // again, which picks up a new port and token.
-                if (_http != null && !forceReload) return _http;
+                // A cached client is reused until a retry finds it failed and reads connection.json
+                // again, which picks up a new port and token; one another retry already replaced
+                // is reused as it is, so a request still running on it is not disposed under it.
+                if (_http != null && _http != failed) return _http;
                 if (!File.Exists(ConnectionFile))
                 {
                     throw new CompanionNotRunningException("Companion not running.");
@@ -143,11 +144,13 @@ namespace PumpV
             {
                 throw new InvalidOperationException("Refusing non-UI path: " + path);
             }
+            HttpClient http = null;
             for (int attempt = 0; attempt < 2; attempt++)
             {
-                // The second attempt reloads connection.json, so a refused connection or a 401
-                // caused by a restarted companion is retried once with the new port and token.
-                HttpClient http = Connect(attempt > 0);
+                // The second attempt takes a client from a fresh read of connection.json, so a
+                // refused connection or a 401 caused by a restarted companion is retried once with
+                // the new port and token.
+                http = Connect(http);
                 // The leading slash is removed so the path resolves relative to BaseAddress.
                 var req = new HttpRequestMessage(method, path.TrimStart('/'));
                 if (method == HttpMethod.Post)

@@ -86,9 +86,9 @@ namespace PumpV
 
         public bool Toast(string text, string level)
         {
-            // Returns false when no window is showing, leaving the caller to show the toast
-            // itself.
-            if (!_showing) return false;
+            // Returns false when no window is showing or its renderer has stopped, leaving the
+            // caller to show the toast itself.
+            if (!_showing || !EnsureRunning()) return false;
             _outbox.Add(UiJson.Serialize(new Dictionary<string, object>
             {
                 { "type", "toast" },
