@@ -186,9 +186,8 @@ namespace iFruitJailbreak
             ReadInput();
             if (_needsRedraw)
             {
-                Draw();
                 // Without a scaleform handle nothing was drawn, so the next tick tries again.
-                _needsRedraw = GlobalVariable.Get(GtaMemory.PhoneScaleformHandleGlobal).Read<int>() == 0;
+                _needsRedraw = !Draw();
             }
         }
 
@@ -243,11 +242,11 @@ namespace iFruitJailbreak
             Function.Call(Hash.PLAY_SOUND_FRONTEND, -1, "NAV_UP_DOWN", "HUD_FRONTEND_DEFAULT_SOUNDSET", true);
         }
 
-        void Draw()
+        bool Draw()
         {
             int scaleform = GlobalVariable.Get(GtaMemory.PhoneScaleformHandleGlobal).Read<int>();
-            // There is no scaleform handle yet, so nothing is drawn this time; Tick keeps the redraw.
-            if (scaleform == 0) return;
+            // There is no scaleform handle yet, so nothing is drawn this time.
+            if (scaleform == 0) return false;
 
             // Clearing the view first keeps rows from an earlier, longer list from staying on
             // screen. Every call here uses view 13.
@@ -278,6 +277,7 @@ namespace iFruitJailbreak
             DrawSoftKey(scaleform, 1, _positiveKey);
             DrawSoftKey(scaleform, 2, _middleKey);
             DrawSoftKey(scaleform, 3, _negativeKey);
+            return true;
         }
 
         // Label 1 hides the key.
