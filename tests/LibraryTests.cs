@@ -13,7 +13,7 @@ namespace Tests
     /// <summary>The library's jobs, through the example script in the stand-in host.</summary>
     public class LibraryTests
     {
-        static readonly string Example = Path.Combine(Repo.Root, "004_iFruitJailbreak", "example", "bin", "Debug");
+        static readonly string Example = Path.Combine(Repo.Root, "iFruitJailbreak", "example", "bin", "Debug");
 
         [Fact]
         public void AppSitsOnTheGridOpensItsMenuAndChanges()

@@ -44,7 +44,7 @@ namespace Tests
         public void PageDrawsTheViewItIsSent()
         {
             // The page in Chromium, with a stand-in for the web view's message channel.
-            string page = File.ReadAllText(Path.Combine(Repo.Root, "002_PumpPhone", "phone.html"))
+            string page = File.ReadAllText(Path.Combine(Repo.Root, "PumpPhone", "phone.html"))
                 .Replace("<head>", "<head><script>window.chrome={webview:{l:[],addEventListener:function(t,f){this.l.push(f);}}};</script>")
                 .Replace("</body>", "<script>window.chrome.webview.l.forEach(function(f){f({data:" + View + "});});</script></body>");
             string file = Path.Combine(Repo.Temp("page"), "phone.html");

@@ -3,7 +3,7 @@
 # mirrors each real address as host/path, holding archives in the shape the real ones have, built
 # from small stand-in files. Serve it on this machine and point the setup at it:
 #   python3 -m http.server 8766 --bind 127.0.0.1 -d build/downloads &
-#   RUGR_DOWNLOADS=http://127.0.0.1:8766 mono 003_RugrSetup/bin/Debug/RugrSetup.exe
+#   RUGR_DOWNLOADS=http://127.0.0.1:8766 mono RugrSetup/bin/Debug/RugrSetup.exe
 # Needs `dotnet build Program.sln` first (the stand-in installer and ScriptHookVDotNet3).
 set -e
 root=$(cd "$(dirname "$0")/../.." && pwd)
