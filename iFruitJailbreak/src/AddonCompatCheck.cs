@@ -39,9 +39,9 @@ namespace iFruitJailbreak
 
                     if (!IsShim(asm))
                     {
-                        string whereIk = DisplayPath(asm);
+                        string location = DisplayPath(asm);
                         Notify(
-                            "iFruit Jailbreak: the original iFruitAddon2.dll is installed (" + whereIk + "). " +
+                            "iFruit Jailbreak: the original iFruitAddon2.dll is installed (" + location + "). " +
                             "Mods made for iFruitAddon2 will not use the iFruit Jailbreak phone. Replace it with " +
                             "iFruitAddon2.dll from the iFruit Jailbreak package.");
                         // One warning is enough even if several matching assemblies are loaded.

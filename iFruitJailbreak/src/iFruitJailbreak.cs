@@ -92,8 +92,7 @@ namespace iFruitJailbreak
             if (icon.Length > 31)
             {
                 throw new System.ArgumentException(
-                    "icon is longer than " + 31
-                    + " chars and cannot fit the icon field.", "icon");
+                    "icon is longer than 31 chars and cannot fit the icon field.", "icon");
             }
 
             int id = _nextId++;
@@ -510,7 +509,7 @@ namespace iFruitJailbreak
             if (position >= 9)
             {
                 throw new ArgumentOutOfRangeException("position",
-                    "position must be 0-" + 8 + ", or -1 for the first free cell.");
+                    "position must be 0-8, or -1 for the first free cell.");
             }
 
             // The slot and the name label are checked in turn; if no label is left, the slot has
@@ -613,11 +612,11 @@ namespace iFruitJailbreak
             if (_sawPress) { return; }
 
             int selected = GTA.Native.GlobalVariable.Get(GtaMemory.SelectedAppGlobal).Read<int>();
-            PhoneApp app2;
+            PhoneApp app;
             // A selected slot that is not ours is left for the game to open.
-            if (!_apps.TryGetValue(selected, out app2)) { return; }
+            if (!_apps.TryGetValue(selected, out app)) { return; }
             _sawPress = true;
-            Open(app2);
+            Open(app);
         }
 
         /// <summary>
