@@ -69,7 +69,7 @@ namespace PumpV
         public PumpVScript()
         {
             _appName = Settings.GetValue<string>("App", "Name", "RUGR");
-            _homeIcon = Settings.GetValue<int>("App", "Icon", 43);
+            _homeIcon = Settings.GetValue<int>("App", "Icon", PhoneIcon.Save);
             _mayReplaceGameApp = Settings.GetValue<bool>("App", "ReplaceGameApp", false);
             string dir = Settings.GetValue<string>("Companion", "Dir", "");
             int timeout = Settings.GetValue<int>("Companion", "TimeoutSeconds", 90);
@@ -170,8 +170,8 @@ namespace PumpV
                 Notify("Phone apps are not supported on this game version (see iFruit Jailbreak).", "error");
                 return;
             }
-            // An icon the home screen can't show falls back to 43.
-            int icon = PhoneIcon.IsValidForHomeScreen(_homeIcon) ? _homeIcon : 43;
+            // An icon the home screen can't show falls back to Save.
+            int icon = PhoneIcon.IsValidForHomeScreen(_homeIcon) ? _homeIcon : PhoneIcon.Save;
             _app = appHome.RegisterApp(_appName, icon, -1, 0);
             if (_app == null) { Notify("No free phone app slot.", "error"); return; }
             _app.MayReplaceGameApp = _mayReplaceGameApp;

@@ -117,8 +117,8 @@ namespace RugrSetup
         private static void Save(View view, string dir, string name)
         {
             // Fixed 900 by 620 layout times the scale, rounded to whole pixels.
-            int width = (int)Math.Round(900F * view.Ui.S);
-            int height = (int)Math.Round(620F * view.Ui.S);
+            int width = (int)Math.Round(View.Width * view.Ui.S);
+            int height = (int)Math.Round(View.Height * view.Ui.S);
 
             // The screen is drawn into one bitmap and then copied through a rounded path into a
             // second one, because drawing straight into the output would leave square corners.
