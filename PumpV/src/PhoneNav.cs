@@ -109,8 +109,9 @@ namespace PumpV
         /// <summary>The tab root step places away, or null past the ends or for a path that is no tab root.</summary>
         public static string Next(string path, int step)
         {
-            int at = Array.IndexOf(Roots, path) + step;
-            return Array.IndexOf(Roots, path) < 0 || at < 0 || at >= Roots.Length ? null : Roots[at];
+            int index = Array.IndexOf(Roots, path);
+            int at = index + step;
+            return index < 0 || at < 0 || at >= Roots.Length ? null : Roots[at];
         }
     }
 
